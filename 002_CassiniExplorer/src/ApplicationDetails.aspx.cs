@@ -119,7 +119,7 @@ namespace CassiniExplorer {
             string appVersion = app == null ? string.Empty : app.FrameworkVersion;
 
             // used to figure out what version to run under
-            string windir = new DirectoryInfo(Environment.SystemDirectory).Parent.FullName;
+            string windir = Environment.GetEnvironmentVariable("windir");
             DirectoryInfo winNetDir = new DirectoryInfo(Path.Combine(windir, @"microsoft.net\framework"));
             foreach (DirectoryInfo versionDir in winNetDir.GetDirectories()) {
                 string name = versionDir.Name;

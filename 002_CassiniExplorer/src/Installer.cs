@@ -86,7 +86,7 @@ namespace CassiniExplorer
 				PhysicalLocation,
 				string.Empty,
 				true);
-			app.FrameworkVersion = "1.1";
+			app.FrameworkVersion = "4.0";
 			Metabase metabase = Metabase.Load();
 			metabase.RegisterApplication(app, true);
 		}

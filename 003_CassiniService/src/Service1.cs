@@ -139,6 +139,49 @@ namespace CassiniService
             // Case-insensitive: "NoBrowser" also suppresses the browser.
             showBrowser = browser.ToLower() != "nobrowser";
         }
+        private static void GetRegisterParameters(
+            out string physicalPath,
+            out Guid applicationID,
+            out string defaultDocument,
+            out int port,
+            out bool keepRunning
+            )
+        {
+            string[] args = Environment.GetCommandLineArgs();
+
+            // The argument positions match the /register usage line. The folder must exist, or an
+            // exception is thrown.
+            physicalPath = VerifyFolder(args[2]);
+
+            // Application ID is 3rd argument; a new one is made when it is absent
+            applicationID = Guid.NewGuid();
+            if (args.Length > 3)
+            {
+                applicationID = new Guid(args[3]);
+            }
+
+            // Default Document is 4th argument; when absent the server serves Default.aspx
+            defaultDocument = string.Empty;
+            if (args.Length > 4)
+            {
+                defaultDocument = VerifyDefaultDoc(physicalPath, args[4]);
+            }
+
+            // Port comes in the 5-th argument. Port 0, or no port given, lets the metabase pick
+            // a free TCP port when the application is registered.
+            port = 0;
+            if (args.Length > 5)
+            {
+                port = int.Parse(args[5]);
+            }
+
+            // The application is kept running unless the 6-th argument is /DontKeepRunning
+            keepRunning = true;
+            if (args.Length > 6)
+            {
+                keepRunning = args[6].Trim(new char[]{'-', '/'}).ToLower() != "dontkeeprunning";
+            }
+        }
         private static void RunStandaloneApp()
         {
             string physicalPath, defaultDocument, browser;

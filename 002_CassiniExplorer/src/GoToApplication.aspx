@@ -1,0 +1,2 @@
+<%@ Page Language="c#" AutoEventWireup="false" Inherits="CassiniExplorer.GoToApplication" %>
+<html><body></body></html>

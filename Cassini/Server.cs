@@ -1,0 +1,133 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Web.Hosting;
+
+namespace Cassini
+{
+    /// <summary>
+    /// Serves one ASP.NET application on a TCP port. Connections are accepted in this AppDomain;
+    /// each request is handed to a Host that lives in the application's own AppDomain.
+    /// </summary>
+    public class Server
+    {
+        private readonly int port;
+        private readonly string virtualPath;
+        private readonly string physicalPath;
+        private readonly string defaultDocument;
+        private Socket listener;
+        private Host host;
+
+        public Server(int port, string virtualPath, string physicalPath, string defaultDocument)
+        {
+            this.port = port;
+            this.virtualPath = virtualPath;
+            this.physicalPath = physicalPath;
+            this.defaultDocument = defaultDocument;
+        }
+
+        public int Port
+        {
+            get { return port; }
+        }
+
+        /// <summary>
+        /// Listens on the port on all addresses; a port in use throws.
+        /// </summary>
+        public void Start()
+        {
+            listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            listener.Bind(new IPEndPoint(IPAddress.Any, port));
+            listener.Listen(100);
+            GetHost();
+            Thread acceptThread = new Thread(new ParameterizedThreadStart(AcceptConnections));
+            acceptThread.IsBackground = true;
+            acceptThread.Name = string.Format("Cassini listener. Port {0}.", port);
+            acceptThread.Start(listener);
+        }
+
+        /// <summary>
+        /// Closes the listener, which frees the port at once, and unloads the application.
+        /// </summary>
+        public void Stop()
+        {
+            listener.Close();
+            lock (this)
+            {
+                if (host != null)
+                {
+                    try
+                    {
+                        host.Shutdown();
+                    }
+                    catch (AppDomainUnloadedException)
+                    {
+                    }
+                    host = null;
+                }
+            }
+        }
+
+        private Host GetHost()
+        {
+            lock (this)
+            {
+                if (host == null)
+                {
+                    host = (Host) ApplicationHost.CreateApplicationHost(typeof(Host), virtualPath, physicalPath);
+                    host.Configure(virtualPath, physicalPath, defaultDocument);
+                }
+                return host;
+            }
+        }
+
+        private void AcceptConnections(object state)
+        {
+            Socket socket = (Socket) state;
+            while (true)
+            {
+                Socket client;
+                try
+                {
+                    client = socket.Accept();
+                }
+                catch (Exception)
+                {
+                    // Stop closed the listener.
+                    return;
+                }
+                ThreadPool.QueueUserWorkItem(new WaitCallback(ServeConnection), client);
+            }
+        }
+
+        private void ServeConnection(object state)
+        {
+            Connection connection = new Connection((Socket) state);
+            try
+            {
+                byte[] request = connection.ReadRequest();
+                if (request == null)
+                {
+                    connection.Close();
+                    return;
+                }
+                try
+                {
+                    GetHost().ProcessRequest(request, connection);
+                }
+                catch (AppDomainUnloadedException)
+                {
+                    // ASP.NET unloaded the application (a changed file, for one): load it again.
+                    lock (this)
+                        host = null;
+                    GetHost().ProcessRequest(request, connection);
+                }
+            }
+            catch (Exception)
+            {
+                connection.Close();
+            }
+        }
+    }
+}

@@ -123,6 +123,7 @@ namespace Tests
         {
             string page = Http.Send(url + "ApplicationDetails.aspx").Body;
             Assert.Contains("<option selected=\"selected\" value=\"4.0\">", page);
+            Assert.Contains("id=\"filePick\"", page);
             page = Http.Send(url + "ApplicationDetails.aspx", Http.Form(page, "generateGuidImageButton.x", "1", "generateGuidImageButton.y", "1", "PortGroup", "ephemeralPortRadioButton")).Body;
             Guid id = new Guid(Field(page, "appIdTextBox"));
 

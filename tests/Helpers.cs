@@ -39,12 +39,12 @@ namespace Tests
             return folder;
         }
 
-        /// <summary>A folder holding a page with a postback form, a second page and a static file.</summary>
+        /// <summary>A folder holding a page with a postback form, a Default.aspx and a static file.</summary>
         public static string NewApp()
         {
             return NewFolder(
                 "Page.aspx", "<%@ Page Language=\"C#\" %><html><body><form runat=\"server\"><asp:TextBox id=\"t\" runat=\"server\"/></form>Page of <%= Request.QueryString[\"q\"] %></body></html>",
-                "Other.aspx", "<%@ Page Language=\"C#\" %>Other at <%= Request.Path %>",
+                "Default.aspx", "<%@ Page Language=\"C#\" %>Default at <%= Request.Path %>",
                 "static.txt", "static file");
         }
 

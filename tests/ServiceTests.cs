@@ -21,7 +21,7 @@ namespace Tests
                 Response postback = Http.Send(url + "Page.aspx", Http.Form(page.Body, "t", "kept value"));
                 Assert.Contains("value=\"kept value\"", postback.Body);
                 Assert.Equal("static file", Http.Send(url + "static.txt").Body);
-                Assert.Contains("Other at /Other.aspx", Http.Send(url + "Other.aspx").Body);
+                Assert.Contains("Default at /Default.aspx", Http.Send(url + "Default.aspx").Body);
 
                 string output;
                 Assert.NotEqual(0, MonoProgram.RunService("/run " + app + " Page.aspx " + port + " nobrowser", out output));
@@ -82,18 +82,18 @@ namespace Tests
             int firstPort = Repo.FreePort();
             string output;
             MonoProgram.RunService("/register " + Repo.NewApp() + " " + first + " Page.aspx " + firstPort, out output);
-            MonoProgram.RunService("/register " + Repo.NewApp() + " " + second + " Other.aspx", out output);
+            MonoProgram.RunService("/register " + Repo.NewApp() + " " + second, out output);
             int secondPort = Metabase.Load().FindApplication(second).Port;
             using (MonoProgram service = MonoProgram.Service("/debug"))
             {
                 Assert.Contains("Page of", Http.Send("http://localhost:" + firstPort + "/").Body);
-                Assert.Contains("Other at", Http.Send("http://localhost:" + secondPort + "/").Body);
+                Assert.Contains("Default at /Default.aspx", Http.Send("http://localhost:" + secondPort + "/").Body);
 
                 MonoProgram.RunService("/unregister " + first, out output);
                 for (int i = 0; i < 100 && !Http.Refused(firstPort); i++)
                     Thread.Sleep(100);
                 Assert.True(Http.Refused(firstPort));
-                Assert.Contains("Other at", Http.Send("http://localhost:" + secondPort + "/").Body);
+                Assert.Contains("Default at /Default.aspx", Http.Send("http://localhost:" + secondPort + "/").Body);
 
                 Assert.True(service.PressEnter(out output) == 0, output);
             }

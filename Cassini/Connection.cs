@@ -68,10 +68,11 @@ namespace Cassini
                 if (end < 0)
                     continue;
                 headersLength = end + 4;
-                Match match = Regex.Match(text.Substring(0, end), @"\nContent-Length:\s*(\d+)", RegexOptions.IgnoreCase);
+                string headers = text.Substring(0, end);
+                Match match = Regex.Match(headers, @"\nContent-Length:\s*(\d+)", RegexOptions.IgnoreCase);
                 if (match.Success)
                     contentLength = int.Parse(match.Groups[1].Value);
-                if (Regex.IsMatch(text.Substring(0, end), @"\nExpect:\s*100-continue", RegexOptions.IgnoreCase))
+                if (Regex.IsMatch(headers, @"\nExpect:\s*100-continue", RegexOptions.IgnoreCase))
                     Write(Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n"));
             }
             return received.ToArray();

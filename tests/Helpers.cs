@@ -101,16 +101,10 @@ namespace Tests
         {
             Process.StandardInput.WriteLine();
             Process.StandardInput.Close();
-            Assert(Process.WaitForExit(60000), "the program did not end");
+            Xunit.Assert.True(Process.WaitForExit(60000), "the program did not end");
             Process.WaitForExit();
             text = Output;
             return Process.ExitCode;
-        }
-
-        private static void Assert(bool condition, string message)
-        {
-            if (!condition)
-                throw new TimeoutException(message);
         }
 
         public void Dispose()

@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
+using System.Threading;
 
 namespace Cassini
 {
@@ -14,6 +15,10 @@ namespace Cassini
     internal class Connection : MarshalByRefObject
     {
         private readonly Socket socket;
+        /// <summary>
+        /// Called once, on the first Close, for a connection whose request is being served.
+        /// </summary>
+        internal ThreadStart Ended;
 
         internal Connection(Socket socket)
         {
@@ -96,6 +101,9 @@ namespace Cassini
             {
             }
             socket.Close();
+            ThreadStart ended = Interlocked.Exchange(ref Ended, null);
+            if (ended != null)
+                ended();
         }
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -12,12 +13,19 @@ namespace Cassini
     /// </summary>
     public class Server
     {
+        /// <summary>
+        /// The longest that requests still running after Stop hold back the application's unload.
+        /// </summary>
+        private const int unloadTimeout = 30000;   // 30 sec.
+
         private readonly int port;
         private readonly string virtualPath;
         private readonly string physicalPath;
         private readonly string defaultDocument;
         private Socket listener;
         private Host host;
+        private volatile bool stopped;
+        private int requestsInFlight;
 
         public Server(int port, string virtualPath, string physicalPath, string defaultDocument)
         {
@@ -48,11 +56,24 @@ namespace Cassini
         }
 
         /// <summary>
-        /// Closes the listener, which frees the port at once, and unloads the application.
+        /// Closes the listener, which frees the port at once, and unloads the application once the
+        /// requests it is serving have ended, without waiting for that.
         /// </summary>
         public void Stop()
         {
             listener.Close();
+            stopped = true;
+            // A foreground thread: a process that ends after Stop still lets those requests end.
+            Thread unloadThread = new Thread(new ThreadStart(Unload));
+            unloadThread.Name = string.Format("Cassini unload. Port {0}.", port);
+            unloadThread.Start();
+        }
+
+        private void Unload()
+        {
+            Stopwatch waited = Stopwatch.StartNew();
+            while (Thread.VolatileRead(ref requestsInFlight) > 0 && waited.ElapsedMilliseconds < unloadTimeout)
+                Thread.Sleep(100);
             lock (this)
             {
                 if (host != null)
@@ -67,6 +88,11 @@ namespace Cassini
                     host = null;
                 }
             }
+        }
+
+        private void RequestEnded()
+        {
+            Interlocked.Decrement(ref requestsInFlight);
         }
 
         private Host GetHost()
@@ -107,7 +133,10 @@ namespace Cassini
             try
             {
                 byte[] request = connection.ReadRequest();
-                if (request == null)
+                Interlocked.Increment(ref requestsInFlight);
+                connection.Ended = new ThreadStart(RequestEnded);
+                // A request that comes after Stop, on a connection accepted before it, is not served.
+                if (request == null || stopped)
                 {
                     connection.Close();
                     return;
@@ -116,7 +145,7 @@ namespace Cassini
                 {
                     GetHost().ProcessRequest(request, connection);
                 }
-                catch (AppDomainUnloadedException)
+                catch (AppDomainUnloadedException) when (!stopped)
                 {
                     // ASP.NET unloaded the application (a changed file, for one): load it again.
                     lock (this)

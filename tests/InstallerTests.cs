@@ -38,7 +38,9 @@ namespace Tests
             }
             string icons = Path.Combine(folder, @"ObnoRel\Cassini Web Server");
             Assert.Equal(3, Directory.GetFiles(icons, "*.lnk").Length);
-            Assert.Contains("TargetPath=" + Path.Combine(Repo.Site, "LocalStart.htm"), File.ReadAllText(Path.Combine(icons, "Cassini Web Server Explorer.lnk")));
+            string start = Path.Combine(Repo.Site, "LocalStart.htm");
+            Assert.Contains("TargetPath=" + start, File.ReadAllText(Path.Combine(icons, "Cassini Web Server Explorer.lnk")));
+            Assert.True(File.Exists(start));
 
             string current = Environment.CurrentDirectory;
             Environment.CurrentDirectory = folder;

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using CassiniConfiguration;
 using Xunit;
 
@@ -31,6 +32,27 @@ namespace Tests
                 Assert.Contains("at port " + port, output);
             }
             Assert.True(Metabase.IsPortFree(port));
+        }
+
+        [Fact]
+        public void ARequestInFlightWhenTheServerStopsGetsItsWholeResponse()
+        {
+            string app = Repo.NewFolder("Slow.aspx", "<%@ Page Language=\"C#\" %><% System.Threading.Thread.Sleep(int.Parse(Request.QueryString[\"ms\"])); %>Slept to the end");
+            int port = Repo.FreePort();
+            string url = "http://localhost:" + port + "/Slow.aspx?ms=";
+            using (MonoProgram run = MonoProgram.Service("/run " + app + " Slow.aspx " + port + " nobrowser"))
+            {
+                Http.Send(url + "0");
+                Task<Response> slow = Task.Run(() => Http.Send(url + "4000"));
+                Thread.Sleep(1000);
+                run.Process.StandardInput.WriteLine();
+                for (int i = 0; i < 20 && !Metabase.IsPortFree(port); i++)
+                    Thread.Sleep(100);
+                Assert.True(Metabase.IsPortFree(port));
+                Assert.False(slow.IsCompleted);
+                Assert.Equal("Slept to the end", slow.Result.Body);
+                Assert.True(run.Process.WaitForExit(60000));
+            }
         }
 
         [Fact]

@@ -8,4 +8,4 @@ if ! command -v mono >/dev/null || ! command -v csharp >/dev/null; then
 fi
 dotnet build BackEnd.slnx -nologo -v quiet
 packages=$(dotnet nuget locals global-packages --list | sed 's/^global-packages: //')
-mono "$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" tests/bin/Debug/Tests.dll
+mono "$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" tests/bin/Debug/Tests.dll -noappdomain

@@ -81,6 +81,13 @@ namespace Cassini
                     try
                     {
                         host.Shutdown();
+                        // A process that ends while Mono unloads an AppDomain can hang, so this
+                        // waits until the application's AppDomain is gone and a call into it throws.
+                        for (int i = 0; i < 100; i++)
+                        {
+                            host.ToString();
+                            Thread.Sleep(100);
+                        }
                     }
                     catch (AppDomainUnloadedException)
                     {

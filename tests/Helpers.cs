@@ -15,7 +15,7 @@ namespace Tests
 {
     internal static class Repo
     {
-        private static readonly DirectoryInfo testsBin = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'));
+        private static readonly DirectoryInfo testsBin = new FileInfo(typeof(Repo).Assembly.Location).Directory;
         public static readonly string Root = FindRoot(testsBin);
         public static readonly string Configuration = testsBin.Name;
         public static readonly string Site = Path.Combine(Root, "002_CassiniExplorer", "src");

@@ -37,14 +37,14 @@ namespace Tests
         [Fact]
         public void ARequestInFlightWhenTheServerStopsGetsItsWholeResponse()
         {
-            string app = Repo.NewFolder("Slow.aspx", "<%@ Page Language=\"C#\" %><% System.Threading.Thread.Sleep(int.Parse(Request.QueryString[\"ms\"])); %>Slept to the end");
+            string started = Path.Combine(Repo.NewFolder(), "started");
+            string app = Repo.NewFolder("Slow.aspx", "<%@ Page Language=\"C#\" %><% System.IO.File.WriteAllText(Request.QueryString[\"started\"], \"\"); System.Threading.Thread.Sleep(4000); %>Slept to the end");
             int port = Repo.FreePort();
-            string url = "http://localhost:" + port + "/Slow.aspx?ms=";
             using (MonoProgram run = MonoProgram.Service("/run " + app + " Slow.aspx " + port + " nobrowser"))
             {
-                Http.Send(url + "0");
-                Task<Response> slow = Task.Run(() => Http.Send(url + "4000"));
-                Thread.Sleep(1000);
+                Task<Response> slow = Task.Run(() => Http.Send("http://localhost:" + port + "/Slow.aspx?started=" + started));
+                for (int i = 0; i < 600 && !File.Exists(started); i++)
+                    Thread.Sleep(100);
                 run.Process.StandardInput.WriteLine();
                 for (int i = 0; i < 20 && !Metabase.IsPortFree(port); i++)
                     Thread.Sleep(100);

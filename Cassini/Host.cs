@@ -1,6 +1,5 @@
 using System;
 using System.Web;
-using System.Web.Hosting;
 
 namespace Cassini
 {
@@ -38,9 +37,9 @@ namespace Cassini
             }
         }
 
-        public void Shutdown()
+        public AppDomain Domain
         {
-            HostingEnvironment.InitiateShutdown();
+            get { return AppDomain.CurrentDomain; }
         }
     }
 }

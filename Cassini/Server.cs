@@ -17,6 +17,11 @@ namespace Cassini
         /// The longest that requests still running after Stop hold back the application's unload.
         /// </summary>
         private const int unloadTimeout = 30000;   // 30 sec.
+        /// <summary>
+        /// Held by every Server while it creates an application's AppDomain or unloads one: Mono
+        /// fails to load types in a new AppDomain while another one unloads.
+        /// </summary>
+        private static readonly object domainLock = new object();
 
         private readonly int port;
         private readonly string virtualPath;
@@ -78,19 +83,17 @@ namespace Cassini
             {
                 if (host != null)
                 {
-                    try
+                    // Returns once the application's AppDomain is gone: a process that ends while
+                    // Mono unloads an AppDomain can hang.
+                    lock (domainLock)
                     {
-                        host.Shutdown();
-                        // A process that ends while Mono unloads an AppDomain can hang, so this
-                        // waits until the application's AppDomain is gone and a call into it throws.
-                        for (int i = 0; i < 100; i++)
+                        try
                         {
-                            host.ToString();
-                            Thread.Sleep(100);
+                            AppDomain.Unload(host.Domain);
                         }
-                    }
-                    catch (AppDomainUnloadedException)
-                    {
+                        catch (AppDomainUnloadedException)
+                        {
+                        }
                     }
                     host = null;
                 }
@@ -108,7 +111,8 @@ namespace Cassini
             {
                 if (host == null)
                 {
-                    host = (Host) ApplicationHost.CreateApplicationHost(typeof(Host), virtualPath, physicalPath);
+                    lock (domainLock)
+                        host = (Host) ApplicationHost.CreateApplicationHost(typeof(Host), virtualPath, physicalPath);
                     host.Configure(virtualPath, physicalPath, defaultDocument);
                 }
                 return host;

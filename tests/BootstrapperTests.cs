@@ -25,12 +25,12 @@ namespace Tests
         [Fact]
         public void InstallsBothPrerequisitesThenTheGivenPackage()
         {
-            File.WriteAllText(Path.Combine(folder, "given.msi"), "");
+            File.WriteAllText(Path.Combine(folder, "given package.msi"), "");
             string output;
-            Assert.Equal(0, Setup("/i \"" + Path.Combine(folder, "given.msi") + "\"", out output));
+            Assert.Equal(0, Setup("/i \"" + Path.Combine(folder, "given package.msi") + "\"", out output));
             int explorer = output.IndexOf("installed \"" + Path.Combine(temp, "Bootstrapper.CassiniExplorerSetup.msi"));
             int server = output.IndexOf("installed \"" + Path.Combine(temp, "Bootstrapper.CassiniServer1Setup.msi"));
-            int given = output.IndexOf("given.msi\".");
+            int given = output.IndexOf("given package.msi\".");
             Assert.True(explorer >= 0 && explorer < server && server < given, output);
             Assert.Empty(Directory.GetFiles(temp));
         }

@@ -85,13 +85,14 @@ namespace Tests
         public void UnregisterFromTheList()
         {
             ApplicationEntry kept = Register(Repo.NewFolder(), 0, "Kept");
-            ApplicationEntry removed = Register(Repo.NewFolder(), 0, "Removed");
+            ApplicationEntry removed = Register(Repo.NewFolder(), 0, "Removed's <b>");
             string page = Http.Send(url).Body;
-            string button = Regex.Match(page, "name=\"([^\"]+)\"[^>]*unregister Removed application").Groups[1].Value;
+            Assert.Contains(">Removed&#39;s &lt;b&gt;</a>", page);
+            string button = Regex.Match(page, "name=\"([^\"]+)\"[^>]*unregister Removed\\\\u0027s \\\\u003cb\\\\u003e application").Groups[1].Value;
             page = Http.Send(url + "Default.aspx", Http.Form(page, button + ".x", "1", button + ".y", "1")).Body;
             Assert.Null(Metabase.Load().FindApplication(removed.ApplicationID));
             Assert.NotNull(Metabase.Load().FindApplication(kept.ApplicationID));
-            Assert.DoesNotContain(">Removed<", page);
+            Assert.DoesNotContain("Removed&#39;s", page);
             Assert.Contains(">Kept<", page);
         }
 

@@ -101,7 +101,13 @@ namespace Bootstrapper {
                 if (str.Length > 0) {
                     str.Append(' ');
                 }
-                str.Append(arg);
+                if (arg.IndexOfAny(new char[] { ' ', '\t' }) < 0) {
+                    str.Append(arg);
+                } else {
+                    // Quoted so msiexec gets it as one argument; a PROPERTY=value quotes its value.
+                    int valueStart = arg.IndexOf('=') + 1;
+                    str.Append(arg, 0, valueStart).Append('"').Append(arg, valueStart, arg.Length - valueStart).Append('"');
+                }
             }
             return str.ToString();
         }

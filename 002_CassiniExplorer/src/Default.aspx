@@ -27,7 +27,7 @@ setInterval(refreshAppsStatus, 3000);
 <asp:DataGrid id="DataGrid1" runat="server" AutoGenerateColumns="False" CellPadding="4" DataSource="<%# applicationsDataSet %>" DataMember="CassiniApplications">
 <Columns>
 <asp:TemplateColumn HeaderText="Application"><ItemTemplate>
-<asp:HyperLink id="AppHyperLink" runat="server" Text='<%# DataBinder.Eval(Container.DataItem, "FriendlyName") %>' NavigateUrl='<%# "GoToApplication.aspx?" + DataBinder.Eval(Container.DataItem, "ApplicationID") %>' ToolTip='<%# GetAppTooltip(DataBinder.Eval(Container.DataItem, "Description")) %>' />
+<asp:HyperLink id="AppHyperLink" runat="server" Text='<%# HttpUtility.HtmlEncode((string) DataBinder.Eval(Container.DataItem, "FriendlyName")) %>' NavigateUrl='<%# "GoToApplication.aspx?" + DataBinder.Eval(Container.DataItem, "ApplicationID") %>' ToolTip='<%# GetAppTooltip(DataBinder.Eval(Container.DataItem, "Description")) %>' />
 </ItemTemplate></asp:TemplateColumn>
 <asp:TemplateColumn HeaderText="Physical Path"><ItemTemplate><%# GetDisplayPath(DataBinder.Eval(Container.DataItem, "PhysicalPath")) %></ItemTemplate></asp:TemplateColumn>
 <asp:BoundColumn DataField="Port" HeaderText="Port" />

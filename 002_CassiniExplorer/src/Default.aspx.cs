@@ -167,8 +167,9 @@ namespace CassiniExplorer
 							unregButton = (ImageButton) c;
 						break;
 					case "AppHyperLink":
+						// The markup HTML-encodes the link text; the prompt takes the name itself.
 						if (appName == null)
-							appName = ((HyperLink) c).Text;
+							appName = HttpUtility.HtmlDecode(((HyperLink) c).Text);
 						break;
 					case "statusLabel":
 						if (statusLabel == null)
@@ -194,10 +195,11 @@ namespace CassiniExplorer
 			// With no link text, the prompt reads "unregister the application".
 			if (appName == null)
 				appName = "the";
-			// Returning false from confirm cancels the postback, so ItemCommand never fires.
+			// Returning false from confirm cancels the postback, so ItemCommand never fires. The
+			// name is encoded for a script string, so a quote in it cannot end the string.
 			if (unregButton != null)
 				unregButton.Attributes["onClick"] 
-						= string.Format("return confirm('Are sure you want to unregister {0} application?');", appName);
+						= string.Format("return confirm('Are sure you want to unregister {0} application?');", HttpUtility.JavaScriptStringEncode(appName));
 		}
 
 		private void UnregisterApplication(string appIDString)

@@ -155,10 +155,10 @@ namespace CassiniService
         {
             get
             {
-                string path = Environment.GetFolderPath(Environment.SpecialFolder.StartMenu);
+                string path = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
                 string[] parts = path.Split('\\');
-                // Keeps the last two path segments, so "C:\Profile\Start Menu" gives
-                // "Profile\Start Menu". A path with fewer than two segments throws.
+                // Keeps the last two path segments, so "C:\Profile\Start Menu\Programs" gives
+                // "Start Menu\Programs". A path with fewer than two segments throws.
                 return parts[parts.Length - 2] + "\\" + parts[parts.Length - 1];
             }
         }
@@ -168,11 +168,11 @@ namespace CassiniService
             get
             {
                 string icons = Environment.GetEnvironmentVariable("ALLUSERSPROFILE");
-                // Prefers the all-users profile joined with the Start-menu tail, so the shortcuts
+                // Prefers the all-users profile joined with the Programs-menu tail, so the shortcuts
                 // are shared by every user. Without that variable it falls back to the current
-                // user's Start menu.
+                // user's Programs menu.
                 if ((icons == null) || (icons.Length == 0))
-                    icons = Environment.GetFolderPath(Environment.SpecialFolder.StartMenu);
+                    icons = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
                 else
                     icons = Path.Combine(icons, StartMenuProgramsPart);
                 icons = Path.Combine(icons, IconsRelativePath);
@@ -516,15 +516,15 @@ namespace CassiniService
         {
             get
             {
-                ServiceController controller = new ServiceController(serviceInstaller1.ServiceName);
                 // Each call builds a new controller and so reads the current status.
-                return controller.Status;
+                using (ServiceController controller = new ServiceController(serviceInstaller1.ServiceName))
+                    return controller.Status;
             }
         }
         private void StartService()
         {
-            ServiceController controller = new ServiceController(serviceInstaller1.ServiceName);
-            controller.Start();
+            using (ServiceController controller = new ServiceController(serviceInstaller1.ServiceName))
+                controller.Start();
         }
 
         public override void Uninstall(System.Collections.IDictionary savedState)

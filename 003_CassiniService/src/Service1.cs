@@ -9,6 +9,7 @@ using System.Configuration;
 using System.Text;
 using System.Threading;
 using System.IO;
+using System.Runtime.CompilerServices;
 using CassiniConfiguration;
 
 namespace CassiniService
@@ -360,9 +361,9 @@ namespace CassiniService
                     // "1.1". A token that is not a version makes the Version constructor throw.
                     string versionOfCassini = controller.ServiceName.Substring(cassiniServiceNamePrefix.Length).Split(' ')[0];
                     Version cassiniVersion = new Version(versionOfCassini);
-                    // Any sibling whose CLR is at least the app's version takes the app, so this
-                    // instance defers to it.
-                    if (appFrameworkVersion <= cassiniVersion)
+                    // The oldest service whose CLR is at least the app's version takes the app, so
+                    // this instance defers to a sibling between the app's CLR and its own.
+                    if (appFrameworkVersion <= cassiniVersion && cassiniVersion < new Version(Environment.Version.ToString(2)))
                         return true;
                 }
             }
@@ -505,8 +506,8 @@ namespace CassiniService
 			Metabase.MeatabaseFileUpdated -= new Metabase.MetabaseUpdatedHandler(MetabaseChanged);
 			Metabase.MeatabaseFileUpdated += new Metabase.MetabaseUpdatedHandler(MetabaseChanged);
 
-			StartKeepRunningMonitorThread();
 			serviceStoppedEvent.Reset();
+			StartKeepRunningMonitorThread();
         }
 
         protected override void OnStop()
@@ -538,6 +539,11 @@ namespace CassiniService
             /// thread.
             /// </summary>
             private volatile Server server;
+            /// <summary>
+            /// Set by Stop. Start and Stop run one at a time, so a Start that comes after Stop
+            /// creates no server that nobody would stop.
+            /// </summary>
+            private bool stopped = false;
 
             internal WebAppEntry(ApplicationEntry applicationConfiguration)
             {
@@ -545,8 +551,11 @@ namespace CassiniService
                 server = null;
             }
 
+            [MethodImpl(MethodImplOptions.Synchronized)]
             internal void Start()
             {
+                if (stopped)
+                    return;
                 try
                 {
                     server = new Server(appConfiguration.Port, "/", appConfiguration.PhysicalPath, appConfiguration.DefaultDocument);
@@ -559,8 +568,10 @@ namespace CassiniService
                 }
             }
 
+            [MethodImpl(MethodImplOptions.Synchronized)]
             internal void Stop()
             {
+                stopped = true;
                 // Null when Start failed, has not run yet, or Stop was already called.
                 if (server == null)
                 {

@@ -30,8 +30,7 @@ namespace Bootstrapper {
         public static string MsiDllPath {
             get {
                 string sysDir = Environment.GetFolderPath(Environment.SpecialFolder.SystemX86);
-                string path = Path.Combine(sysDir, "msi.dll");
-                return path;
+                return Path.Combine(sysDir, "msi.dll");
             }
         }
 
@@ -204,10 +203,10 @@ namespace Bootstrapper {
             }
         }
 
-        public static int Install(string[] amdLineArgs) {
+        public static int Install(string[] cmdLineArgs) {
             string exeArg = String.Empty;
-            if (amdLineArgs.Length > 0) {
-                exeArg = ConcatArgs(amdLineArgs);
+            if (cmdLineArgs.Length > 0) {
+                exeArg = ConcatArgs(cmdLineArgs);
             } else {
                 string msiPath = GetMSIFromINI();
                 if (msiPath.Length == 0) {

@@ -482,13 +482,13 @@ namespace CassiniService
             string versionAndState = ProductVersionPrefix + suffix;
             string urlStr = "http://crm.example/crm.aspx?" + versionAndState;
             // Runs on the calling thread, so the installer waits up to the 5 s request timeout.
-            AsycBCastArrival(urlStr);
+            AsyncBCastArrival(urlStr);
         }
         /// <summary>
         /// Install statistics monitoring only.
         /// </summary>
         /// <param name="state"></param>
-        private static void AsycBCastArrival(object state)
+        private static void AsyncBCastArrival(object state)
         {
             if (!IsConnected())
                 return;

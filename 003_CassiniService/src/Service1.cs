@@ -390,20 +390,20 @@ namespace CassiniService
                 return false;
 
             // A supported older version with no dedicated sibling service falls to this instance.
-            return true; // it's a greater non-handled yet version of a framework, const this service instance handle it.
+            return true;
         }
 
-        private void StartAppApps(Metabase metabase )
+        private void StartAllApps(Metabase metabase )
         {
             // The list is rebuilt from scratch, so only apps for this CLR are kept. Each app
             // starts on its own thread, so one slow or failing start does not block the others.
             lock (apps.SyncRoot)
             {
                 apps.Clear();
-                foreach (ApplicationEntry appEnrty in metabase.Applications)
+                foreach (ApplicationEntry appEntry in metabase.Applications)
                 {
-                    if (IsMyFrameworkToHandle(appEnrty.FrameworkVersion))
-                        apps.Add(new Service1.WebAppEntry(appEnrty));
+                    if (IsMyFrameworkToHandle(appEntry.FrameworkVersion))
+                        apps.Add(new Service1.WebAppEntry(appEntry));
                 }
                 foreach (Service1.WebAppEntry app in apps)
                 {
@@ -431,7 +431,7 @@ namespace CassiniService
             // The short pause gives stopped servers time to release their ports before they are
             // rebound.
             Thread.Sleep(100);
-            StartAppApps(metabase);
+            StartAllApps(metabase);
             // Pings straight after a restart so keep-running apps warm up without waiting for the
             // interval.
             PingAllApps();
@@ -500,7 +500,7 @@ namespace CassiniService
         
         protected override void OnStart(string[] args)
         {
-            StartAppApps(Metabase.Load());
+            StartAllApps(Metabase.Load());
 			// The event is static, so removing before adding prevents a second subscription if
 			// OnStart runs again in the same process.
 			Metabase.MeatabaseFileUpdated -= new Metabase.MetabaseUpdatedHandler(MetabaseChanged);

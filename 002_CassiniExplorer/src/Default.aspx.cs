@@ -282,7 +282,6 @@ namespace CassiniExplorer
 		[AjaxPro.AjaxMethodAttribute()]
 		public  QuickAppStatus [] GetAppsStatus() 
 		{
-			DateTime startTime = DateTime.Now;
 			Metabase metabase = Metabase.Load();
 			int n = metabase.Applications.Length;
 			QuickAppStatus [] status = new QuickAppStatus[n];
@@ -292,7 +291,6 @@ namespace CassiniExplorer
 				status[i].appID = app.ApplicationID.ToString();
 				status[i].isRunning = app.IsRunning();
 			}
-			TimeSpan elapsed = DateTime.Now - startTime;
 			return status;
 		}
 

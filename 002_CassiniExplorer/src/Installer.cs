@@ -95,8 +95,7 @@ namespace CassiniExplorer
 		{
 			using (RegistryKey k = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\Eventlog\Application", true))
 			{
-				object o = k.GetValue("Retention");
-				int v = (int) o;
+				int v = (int) k.GetValue("Retention");
 				// A retention of -1 means events are never overwritten; 0 lets the log overwrite
 				// as needed.
 				if (v == -1)
